@@ -86,7 +86,6 @@ namespace FukUnpacker.Tests
 			{
 				if (entries[i].Data == null)
 					continue;
-				ms.SetLength(offsets[i]);
 				ms.Position = offsets[i];
 				bw.Write(entries[i].Data);
 			}

@@ -29,15 +29,13 @@ namespace FukUnpacker
 				outputPath = Path.Combine(Environment.CurrentDirectory, fukName);
 			}
 
-			bool fileExists = File.Exists(inputPath);
-			if (!fileExists)
+			if (!File.Exists(inputPath))
 			{
 				Console.Error.WriteLine("Input file does not exist!");
 				return;
 			}
 
-			bool directoryExists = Directory.Exists(outputPath);
-			if (!directoryExists)
+			if (!Directory.Exists(outputPath))
 			{
 				try
 				{

@@ -162,7 +162,7 @@ namespace FukUnpacker
 					if (entry.HasParent)
 						continue;
 
-					Extract(entries, entries[i], fullOutputPath);
+					Extract(entries, entry, fullOutputPath);
 				}
 			}
 			catch (Exception ex)

@@ -18,7 +18,7 @@ namespace FukUnpacker
 			int entryCount = entryData.Length / 4;
 			FukEntry[] entries = new FukEntry[entryCount];
 
-			int offsetInuse = 0;
+			int fileOffsetIndex = 0;
 
 			// parse entries
 			for (int i = 0; i < entryCount; i++)
@@ -45,8 +45,8 @@ namespace FukUnpacker
 				{
 					if (entry.FileOffset != 0)
 					{
-						entry.FileOffset = fileOffsets[offsetInuse] << 4;
-						offsetInuse++;
+						entry.FileOffset = fileOffsets[fileOffsetIndex] << 4;
+						fileOffsetIndex++;
 					}
 				}
 
